@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using BuildingBlocks.CommonLinq;
-using BuildingBlocks.CommonLinq.Helper;
 using Mapster;
 using MapsterMapper;
 

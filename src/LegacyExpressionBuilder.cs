@@ -71,7 +71,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
         /// <summary>
         /// Alias registry — resolves field name aliases before expression building.
         /// </summary>
-        internal static ILegacyAliasRegistry? AliasRegistry = null;
+        internal static ILegacyAliasRegistry? AliasRegistry = new TableServices.LegacyAliasRegistry();
 
         /// <summary>
         /// Field expression resolver.
@@ -949,7 +949,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
             visitor.Subst[b.Parameters[0]] = param;
             // Any logic value other than Xor gives NOT(a XOR b), which is true exactly when both
             // sides agree.
-            var body = logic != LogicExpressionType.Xor
+            Expression body = logic != LogicExpressionType.Xor
                 ? Expression.Not(Expression.ExclusiveOr(a.Body, visitor.Visit(b.Body)))
                 : Expression.ExclusiveOr(a.Body, visitor.Visit(b.Body));
             return Expression.Lambda<Func<T, bool>>(body, param);

@@ -3,12 +3,9 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using BuildingBlocks.CommonLinq;
-using BuildingBlocks.CommonLinq.Helper;
 using Humanizer;
-using EllaTix.Common.Core.Utility._Switch;
 using Mapster;
 using MapsterMapper;
-using GuardClauses = BuildingBlocks.CommonLinq.Helper.GuardClauses;
 
 namespace BuildingBlocks.CommonLinq.Legacy;
 
