@@ -22,6 +22,7 @@ public class LegacyExpressionsBuilderAsAService : ILegacyExpressionsBuilderAsASe
     {
         _mapper = mapper;
         FieldExpressionResolver = legacyFieldExpressionResolver;
+        LegacyExpressionBuilder.FieldExpressionResolver = legacyFieldExpressionResolver;
     }
 
 

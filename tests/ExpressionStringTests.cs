@@ -14,6 +14,24 @@ public class ExpressionStringTests
     private readonly ParameterExpression _x = Expression.Parameter(typeof(Order), "x");
 
     [Fact]
+    public void GetConditionExpressionFromString_builds_a_predicate()
+    {
+        var predicate = _service.GetConditionExpressionFromString(new() { ["x"] = _x }, "(x.Price gt 6 and x.Name c 'al') or x.Qty gt 5");
+
+        Assert.Equal([1, 2], Ids(predicate));
+    }
+
+    [Theory]
+    [InlineData("", new[] { 1, 2, 3, 4, 5 })]
+    [InlineData("not (x.Price gt 6)", new[] { 1, 5 })]
+    [InlineData("x.Id in [1,3]", new[] { 1, 3 })]
+    [InlineData("x.Customer.City sw 'be'", new[] { 1, 2, 4 })]
+    public void GetConditionExpressionFromString_handles_empty_not_lists_and_text(string condition, int[] expected)
+    {
+        Assert.Equal(expected, Ids(_service.GetConditionExpressionFromString(new() { ["x"] = _x }, condition)));
+    }
+
+    [Fact]
     public void GetFormulaExpressionFromString_builds_arithmetic_and_concatenation()
     {
         var letVariables = new Dictionary<string, ParameterExpression> { ["a"] = _x };
