@@ -154,6 +154,7 @@ public static class CustomCommonLinqFiltersExtensions
             };
         }
 
-        return combinedExp;
+        // A negated group selects the rows that its combined rules do not.
+        return filters.IsNot ? Expression.Lambda<Func<TEntity, bool>>(Expression.Not(combinedExp.Body), combinedExp.Parameters) : combinedExp;
     }
 }

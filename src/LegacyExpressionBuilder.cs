@@ -110,14 +110,14 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     // "(?<aVar>a\.\w+(\.\w+)?)|(?<bVar>b\.\w+(\.\w+)?" and it matches "a.Price" or
                     // "a.Item.Price".
                     var fields = string.Join(")|", variables.Select(e => $@"(?<{e}Var>{e}\.\w+(\.\w+)?"));
-                    return new Regex("((?<str>'.*')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
+                    return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
                 }
-                return new Regex("((?<str>'.*')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/))");
+                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/))");
             }
             catch
             {
                 var fields = string.Join(")|", variables.Select(e => $@"(?<{e}Var>{e}\.\w+(\.\w+)?(\.\w+)?"));
-                return new Regex("((?<str>'.*')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + ")");
+                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
             }
         }
 
@@ -128,7 +128,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
         /// succeeded. The wrapper groups logic, operation, rightValue and math also succeed, but no
         /// switch case matches them, so they are ignored.
         /// </summary>
-        [GeneratedRegex("(?<logic>(?<and>&{1,2}|\\b[aA][nN][dD]\\b)|(?<or>\\|{1,2}|\\b[oO][rR]\\b))|(?<not>(\\b)[nN][oO][tT]\\b)|(?<opening>\\()|(?<closing>\\))|(?<operation>(?<lt><|\\b[lL][tT]\\b)|(?<lte>=<|<=|\\b[lL][tT][eE]\\b)|(?<gt>>|\\b[gG][tT]\\b)|(?<gte>=>|>=|\\b[gG][tT][eE]\\b)|(?<eq>:|={1,2}|\\b[eE][qQ]\\b)|(?<ne>!=|\\b[nN][eE]\\b)|(?<nin>\\b[nN][iI][nN]\\b)|(?<in>\\b[iI][nN]\\b)|(?<contains>\\b[cC]\\b)|(?<startsWith>\\b[sS][wW]?\\b)|(?<endsWith>\\b[eE][wW]?\\b)|(?<notContains>\\b![cC]\\b)|(?<notStartsWith>\\b![sS][wW]?\\b)|(?<notEndsWith>\\b![eE][wW]?\\b))|(?<rightValue>(?<nil>\\b[Nn][Uu][Ll][Ll]?\\b)|(?<inValues>\\[[^\\]]+\\])|(?<str>(?<=').+(?=[^\\\\]?'))|(?<reqStr>(?<=\").+(?=[^\\\\]?\"))|(?<fal>\\b[Ff][Aa][Ll][Ss][Ee]\\b)|(?<tru>\\b[Tt][Rr][Uu][Ee]\\b)|(?<digit>\\d+(\\.\\d+)?))|(?<field>(?<field>\\bx(\\.\\w+){1,}\\b)|(?<field>\\b\\w[\\.\\w]+\\b))|(?<math>(?<add>\\+)|(?<mal>\\*)|(?<sub>-)|(?<divided>/)|(?<colCase>\\?{2}))", RegexOptions.Multiline | RegexOptions.Compiled)]
+        [GeneratedRegex("(?<logic>(?<and>&{1,2}|\\b[aA][nN][dD]\\b)|(?<or>\\|{1,2}|\\b[oO][rR]\\b))|(?<not>(\\b)[nN][oO][tT]\\b)|(?<opening>\\()|(?<closing>\\))|(?<operation>(?<lt><(?!=)|\\b[lL][tT]\\b)|(?<lte>=<|<=|\\b[lL][tT][eE]\\b)|(?<gt>>(?!=)|\\b[gG][tT]\\b)|(?<gte>=>|>=|\\b[gG][tT][eE]\\b)|(?<eq>:|={1,2}|\\b[eE][qQ]\\b)|(?<ne>!=|\\b[nN][eE]\\b)|(?<nin>\\b[nN][iI][nN]\\b)|(?<in>\\b[iI][nN]\\b)|(?<contains>\\b[cC]\\b)|(?<startsWith>\\b[sS][wW]?\\b)|(?<endsWith>\\b[eE][wW]?\\b)|(?<notContains>![cC]\\b)|(?<notStartsWith>![sS][wW]?\\b)|(?<notEndsWith>![eE][wW]?\\b))|(?<rightValue>(?<nil>\\b[Nn][Uu][Ll][Ll]?\\b)|(?<inValues>\\[[^\\]]+\\])|(?<str>'.*?(?<!\\\\)')|(?<reqStr>\".*?(?<!\\\\)\")|(?<fal>\\b[Ff][Aa][Ll][Ss][Ee]\\b)|(?<tru>\\b[Tt][Rr][Uu][Ee]\\b)|(?<digit>\\d+(\\.\\d+)?))|(?<field>(?<field>\\bx(\\.\\w+){1,}\\b)|(?<field>\\b\\w[\\.\\w]+\\b))|(?<math>(?<add>\\+)|(?<mal>\\*)|(?<sub>-)|(?<divided>/)|(?<colCase>\\?{2}))", RegexOptions.Multiline | RegexOptions.Compiled)]
         private static partial Regex MyFilterParserRegexV5();
 
         #region Public API Methods
@@ -218,9 +218,10 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 switch (token.Name)
                 {
                     case digit:
-                        // Numbers always become double constants. MakeBinaryV2 later converts them
-                        // to the field's type, so "Age gt 18" compares against the int 18.
-                        output.Add(Expression.Constant(double.Parse(token.Value)));
+                        // Numbers always become double constants, read with a dot whatever the
+                        // culture. MakeBinaryV2 later converts them to the field's type, so
+                        // "Age gt 18" compares against the int 18.
+                        output.Add(Expression.Constant(double.Parse(token.Value, System.Globalization.CultureInfo.InvariantCulture)));
                         break;
                     case str:
                         output.Add(Expression.Constant(token.Value.Trim('\'')));
@@ -301,8 +302,9 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         break;
                     case field:
                         // This path needs FieldExpressionResolver to be set. The let-variable
-                        // prefix is removed before resolution.
-                        output.Add(FieldExpressionResolver.ResolveForInstance(letVariable.Type, letVariable, token.Value.Replace(letVariables.First().Key + ".", ""), null));
+                        // prefix is removed before resolution. exp keeps the field, so a null
+                        // literal after it takes its type.
+                        output.Add(exp = FieldExpressionResolver.ResolveForInstance(letVariable.Type, letVariable, token.Value.Replace(letVariables.First().Key + ".", ""), null));
                         break;
                 }
             }
@@ -360,9 +362,9 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 {
                     switch (token.Name)
                     {
-                        // double.Parse uses the current culture to read the decimal separator.
+                        // The decimal separator is a dot whatever the current culture.
                         case digit:
-                            output.Add(Expression.Constant(double.Parse(token.Value)));
+                            output.Add(Expression.Constant(double.Parse(token.Value, System.Globalization.CultureInfo.InvariantCulture)));
                             break;
                         case str:
                             output.Add(Expression.Constant(token.Value.Trim('\'')));
@@ -600,9 +602,11 @@ namespace BuildingBlocks.CommonLinq.Legacy
 
             // Handle double and other numeric fallback
             {
-                // Expression.Constant(0.0, right.Type) requires right to be of type double. Any
-                // other right type throws ArgumentException before the switch runs.
-                var zero = Expression.Constant(0.0, right.Type);
+                // A double on the left makes right double too. Left is then converted to right's
+                // type, and the zero divisor check uses right's type.
+                if (left.Type == typeof(double) && right.Type != typeof(double))
+                    right = Expression.Convert(right, left.Type);
+                var zero = Expression.Default(right.Type);
                 Expression result;
                 switch (i)
                 {
@@ -616,13 +620,13 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         );
                         break;
                     case "*":
-                        result = Expression.Multiply(left, right);
+                        result = Expression.Multiply(Expression.Convert(left, right.Type), right);
                         break;
                     case "-":
-                        result = Expression.Subtract(left, right);
+                        result = Expression.Subtract(Expression.Convert(left, right.Type), right);
                         break;
                     case "+":
-                        result = Expression.Add(left, right);
+                        result = Expression.Add(Expression.Convert(left, right.Type), right);
                         break;
                     case "??":
                         result = Expression.Coalesce(left, right);
@@ -688,18 +692,20 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 }
                 else
                 {
-                    // As in EvaluateMathematicalOperationsExpression, right must be of type double
-                    // here, because the zero constant is a double typed as right.Type.
-                    var zero = Expression.Constant(0.0, right.Type);
-                    // In this branch, left is always converted to right's type, so an int field
-                    // combined with a double literal on its right is computed in double.
+                    // As in EvaluateMathematicalOperationsExpression, a double on the left makes
+                    // right double too, and the zero takes right's type.
+                    if (left.Type == typeof(double) && right.Type != typeof(double)) right = Expression.Convert(right, left.Type);
+                    var zero = Expression.Default(right.Type);
+                    // In this branch, left is converted to right's type, so an int field combined
+                    // with a double literal on either side is computed in double. "??" keeps a
+                    // nullable left as it is, so "a.Stock ?? 0" can read its null.
                     resultExpr = (item as string) switch
                     {
                         "/" => Expression.Condition(Expression.Equal(right, zero), zero, Expression.Divide(Expression.Convert(left, right.Type), right)),
                         "*" => Expression.Multiply(Expression.Convert(left, right.Type), right),
                         "-" => Expression.Subtract(Expression.Convert(left, right.Type), right),
                         "+" => Expression.Add(Expression.Convert(left, right.Type), right),
-                        "??" => Expression.Coalesce(Expression.Convert(left, right.Type), right),
+                        "??" => Expression.Coalesce(left, right),
                         _ => Expression.Add(Expression.Convert(left, right.Type), right)
                     };
                     stack.Push(resultExpr);
@@ -1082,9 +1088,9 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 foreach (var a in arr) itemsForList.Add(a);
             }
 
-            // For non-string fields, a List of the underlying type is built. Items whose converted
-            // type differs from it are dropped, so "1,2" against an int field gives
-            // List<int>{1,2}.
+            // For non-string fields, a List of the field's own type is built from items converted
+            // to its underlying type. Items whose converted type differs from it are dropped, so
+            // "1,2" against an int? field gives List<int?>{1,2}.
             if (left.Type != value.Type && left.Type != typeof(string))
             {
                 var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
@@ -1097,9 +1103,9 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         return To(v, valueType, System.Globalization.CultureInfo.InvariantCulture);
                     };
 
-                    var listType = typeof(List<>).MakeGenericType(valueType);
+                    var listType = typeof(List<>).MakeGenericType(left.Type);
                     var list = Activator.CreateInstance(listType)!;
-                    var addMethod = listType.GetMethod("Add", new Type[] { valueType })
+                    var addMethod = listType.GetMethod("Add", new Type[] { left.Type })
                         ?? throw ErrorFactory("Not Implemented Add", 501, null);
 
                     itemsForList
@@ -1108,7 +1114,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         .ToList()
                         .ForEach(e => addMethod.Invoke(list, [e]));
 
-                    var containsMethod = listType.GetMethod("Contains", new Type[] { valueType })
+                    var containsMethod = listType.GetMethod("Contains", new Type[] { left.Type })
                         ?? throw ErrorFactory("Not Implemented Contains", 501, null);
                     return Expression.Call(Expression.Constant(list), containsMethod, left);
                 }
@@ -1229,8 +1235,8 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 }
                 catch { }
                 // Mapster is the fallback when Convert.ChangeType or Enum.Parse throws. An
-                // exception from this attempt is written to the console, and the string list below
-                // is used.
+                // exception from this attempt is written to the console and rethrown, as the
+                // string list below takes only a string field.
                 try
                 {
                     var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
@@ -1249,7 +1255,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     foreach (var converted in convertedValues) parseMethod?.Invoke(targetListInstance, [converted]);
                     return Expression.Call(Expression.Constant(targetListInstance), containsMethod, left);
                 }
-                catch (Exception e) { Console.WriteLine(e.Message + e.StackTrace); }
+                catch (Exception e) { Console.WriteLine(e.Message + e.StackTrace); throw; }
             }
 
             // This is the last resort: the raw codes are compared as strings, so left must be

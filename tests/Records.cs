@@ -19,6 +19,7 @@ public class Order
     [DisplayName("Preis")]
     public decimal Price { get; set; }
     public int Qty { get; set; }
+    public int? Stock { get; set; }
     public Customer Customer { get; set; }
 }
 
@@ -39,10 +40,10 @@ public static class Records
 {
     public static readonly Order[] All =
     [
-        new() { Id = 1, Name = "Salt", Price = 5, Qty = 10, Customer = new() { City = "Berlin" } },
+        new() { Id = 1, Name = "Salt", Price = 5, Qty = 10, Stock = 4, Customer = new() { City = "Berlin" } },
         new() { Id = 2, Name = "Almond", Price = 8, Qty = 1, Customer = new() { City = "Berlin" } },
-        new() { Id = 3, Name = "Pepper", Price = 9, Qty = 3, Customer = new() { City = "Paris" } },
-        new() { Id = 4, Name = "Kiwi", Price = 12, Qty = 2, Customer = new() { City = "Berlin" } },
+        new() { Id = 3, Name = "Pepper", Price = 9, Qty = 3, Stock = 2, Customer = new() { City = "Paris" } },
+        new() { Id = 4, Name = "Kiwi", Price = 12, Qty = 2, Stock = 7, Customer = new() { City = "Berlin" } },
         new() { Id = 5, Name = "Mint", Price = 3, Qty = 1, Customer = new() { City = "Rome" } },
     ];
 

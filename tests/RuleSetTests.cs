@@ -35,6 +35,15 @@ public class RuleSetTests
     }
 
     [Fact]
+    public void ApplyGroupFilter_negates_a_negated_set()
+    {
+        var set = Set("and", Rule("Price", "gt", "6"));
+        set.IsNot = true;
+
+        Assert.Equal([1, 5], Ids(set.ApplyGroupFilter<Order>()));
+    }
+
+    [Fact]
     public void ApplyGroupFilter_resolves_a_display_name_alias()
     {
         Assert.Equal(Ids(Set("and", Rule("Price", "gt", "6")).ApplyGroupFilter<Order>()),
