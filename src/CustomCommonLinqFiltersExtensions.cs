@@ -108,23 +108,23 @@ public static class CustomCommonLinqFiltersExtensions
                     // Each leaf gets its own parameter named "x", and the map lets formula strings
                     // refer to it by that name.
                     var param = Expression.Parameter(typeof(TEntity), "x");
-                    var fakeTypeMap = new Dictionary<string, ParameterExpression> { { "x", param }, };
+                    var letVariables = new Dictionary<string, ParameterExpression> { { "x", param }, };
                     Expression fieldExpression = null;
                     Expression valueExpression = null;
                     if (!string.IsNullOrEmpty(filter.Rule.FieldExpression))
-                        fieldExpression = LegacyExpressionBuilder.GetFormulaExpressionFromString(fakeTypeMap, filter.Rule.FieldExpression);
+                        fieldExpression = LegacyExpressionBuilder.GetFormulaExpressionFromString(letVariables, filter.Rule.FieldExpression);
                     if (!string.IsNullOrEmpty(filter.Rule.ValueExpression))
-                        valueExpression = LegacyExpressionBuilder.GetFormulaExpressionFromString(fakeTypeMap, filter.Rule.ValueExpression);
+                        valueExpression = LegacyExpressionBuilder.GetFormulaExpressionFromString(letVariables, filter.Rule.ValueExpression);
                     // A field expression takes precedence over the plain field name.
                     if (fieldExpression == null)
                     {
-                        var eFilter = LegacyExpressionBuilder.BuildPredicate<TEntity>(filter.Rule.Field, filter.Rule.Operator, filter.Rule.Value, valueExpression, fakeTypeMap);
+                        var eFilter = LegacyExpressionBuilder.BuildPredicate<TEntity>(filter.Rule.Field, filter.Rule.Operator, filter.Rule.Value, valueExpression, letVariables);
                         if (eFilter != null)
                             expressions.Add(eFilter);
                     }
                     else
                     {
-                        var eFilter = LegacyExpressionBuilder.BuildPredicate<TEntity>(fieldExpression, filter.Rule.Operator, filter.Rule.Value, valueExpression, fakeTypeMap);
+                        var eFilter = LegacyExpressionBuilder.BuildPredicate<TEntity>(fieldExpression, filter.Rule.Operator, filter.Rule.Value, valueExpression, letVariables);
                         if (eFilter != null)
                             expressions.Add(eFilter);
                     }

@@ -24,7 +24,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
         /// Regex reports unnamed capture groups under numeric names such as "0" and "1". Names that
         /// contain a digit are dropped, so only named tokens reach the switches.
         /// </summary>
-        public static readonly Regex IsDigital = new(@"\d{1,}", RegexOptions.Compiled);
+        public static readonly Regex HasDigit = new(@"\d{1,}", RegexOptions.Compiled);
         public const string valueField = "valueField";
         /// <summary>
         /// These constants double as regex group names in FilterParserRegexV5 and AnyAggregate.
@@ -53,7 +53,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
         public const string mal = "mal";
         public const string opening = "opening";
         public const string closing = "closing";
-        public const string colCase = "colCase";
+        public const string coalesce = "coalesce";
         public const string str = "str";
         public const string nil = "nil";
         public const string reqStr = "reqStr";
@@ -110,14 +110,14 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     // "(?<aVar>a\.\w+(\.\w+)?)|(?<bVar>b\.\w+(\.\w+)?" and it matches "a.Price" or
                     // "a.Item.Price".
                     var fields = string.Join(")|", variables.Select(e => $@"(?<{e}Var>{e}\.\w+(\.\w+)?"));
-                    return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
+                    return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<coalesce>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
                 }
-                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/))");
+                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<coalesce>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/))");
             }
             catch
             {
                 var fields = string.Join(")|", variables.Select(e => $@"(?<{e}Var>{e}\.\w+(\.\w+)?(\.\w+)?"));
-                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<colCase>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
+                return new Regex("((?<str>'.*?')|(?<fal>FALSE)|(?<tru>TRUE)|(?<coalesce>\\?{2})|(?<digit>\\d+(\\.\\d+)?)|(?<add>\\+)|(?<mal>\\*)|(?<opening>\\()|(?<sub>-)|(?<closing>\\))|(?<divided>/)|" + fields + "))");
             }
         }
 
@@ -128,7 +128,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
         /// succeeded. The wrapper groups logic, operation, rightValue and math also succeed, but no
         /// switch case matches them, so they are ignored.
         /// </summary>
-        [GeneratedRegex("(?<logic>(?<and>&{1,2}|\\b[aA][nN][dD]\\b)|(?<or>\\|{1,2}|\\b[oO][rR]\\b))|(?<not>(\\b)[nN][oO][tT]\\b)|(?<opening>\\()|(?<closing>\\))|(?<operation>(?<lt><(?!=)|\\b[lL][tT]\\b)|(?<lte>=<|<=|\\b[lL][tT][eE]\\b)|(?<gt>>(?!=)|\\b[gG][tT]\\b)|(?<gte>=>|>=|\\b[gG][tT][eE]\\b)|(?<eq>:|={1,2}|\\b[eE][qQ]\\b)|(?<ne>!=|\\b[nN][eE]\\b)|(?<nin>\\b[nN][iI][nN]\\b)|(?<in>\\b[iI][nN]\\b)|(?<contains>\\b[cC]\\b)|(?<startsWith>\\b[sS][wW]?\\b)|(?<endsWith>\\b[eE][wW]?\\b)|(?<notContains>![cC]\\b)|(?<notStartsWith>![sS][wW]?\\b)|(?<notEndsWith>![eE][wW]?\\b))|(?<rightValue>(?<nil>\\b[Nn][Uu][Ll][Ll]?\\b)|(?<inValues>\\[[^\\]]+\\])|(?<str>'.*?(?<!\\\\)')|(?<reqStr>\".*?(?<!\\\\)\")|(?<fal>\\b[Ff][Aa][Ll][Ss][Ee]\\b)|(?<tru>\\b[Tt][Rr][Uu][Ee]\\b)|(?<digit>\\d+(\\.\\d+)?))|(?<field>(?<field>\\bx(\\.\\w+){1,}\\b)|(?<field>\\b\\w[\\.\\w]+\\b))|(?<math>(?<add>\\+)|(?<mal>\\*)|(?<sub>-)|(?<divided>/)|(?<colCase>\\?{2}))", RegexOptions.Multiline | RegexOptions.Compiled)]
+        [GeneratedRegex("(?<logic>(?<and>&{1,2}|\\b[aA][nN][dD]\\b)|(?<or>\\|{1,2}|\\b[oO][rR]\\b))|(?<not>(\\b)[nN][oO][tT]\\b)|(?<opening>\\()|(?<closing>\\))|(?<operation>(?<lt><(?!=)|\\b[lL][tT]\\b)|(?<lte>=<|<=|\\b[lL][tT][eE]\\b)|(?<gt>>(?!=)|\\b[gG][tT]\\b)|(?<gte>=>|>=|\\b[gG][tT][eE]\\b)|(?<eq>:|={1,2}|\\b[eE][qQ]\\b)|(?<ne>!=|\\b[nN][eE]\\b)|(?<nin>\\b[nN][iI][nN]\\b)|(?<in>\\b[iI][nN]\\b)|(?<contains>\\b[cC]\\b)|(?<startsWith>\\b[sS][wW]?\\b)|(?<endsWith>\\b[eE][wW]?\\b)|(?<notContains>![cC]\\b)|(?<notStartsWith>![sS][wW]?\\b)|(?<notEndsWith>![eE][wW]?\\b))|(?<rightValue>(?<nil>\\b[Nn][Uu][Ll][Ll]?\\b)|(?<inValues>\\[[^\\]]+\\])|(?<str>'.*?(?<!\\\\)')|(?<reqStr>\".*?(?<!\\\\)\")|(?<fal>\\b[Ff][Aa][Ll][Ss][Ee]\\b)|(?<tru>\\b[Tt][Rr][Uu][Ee]\\b)|(?<digit>\\d+(\\.\\d+)?))|(?<field>(?<field>\\bx(\\.\\w+){1,}\\b)|(?<field>\\b\\w[\\.\\w]+\\b))|(?<math>(?<add>\\+)|(?<mal>\\*)|(?<sub>-)|(?<divided>/)|(?<coalesce>\\?{2}))", RegexOptions.Multiline | RegexOptions.Compiled)]
         private static partial Regex MyFilterParserRegexV5();
 
         #region Public API Methods
@@ -191,7 +191,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
             if (string.IsNullOrWhiteSpace(filter))
                 return Expression.Lambda(typeof(Func<,>).MakeGenericType(letVariables.First().Value.Type, typeof(bool)), Expression.Constant(true), letVariables.First().Value);
 
-            var myPrecedence = new Dictionary<string, int>
+            var arithmeticPrecedence = new Dictionary<string, int>
             {
                 {"+", 1 }, {"-", 1 }, {"*", 2 }, {"/", 2 }, {"??", 3 }
             };
@@ -199,7 +199,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
             ParameterExpression letVariable = letVariables.First().Value;
             var tokens = FilterParserRegexV5.Matches(filter)
                 .Where(e => e.Success)
-                .SelectMany(e => e.Groups.Values.Where(x => x.Success && !IsDigital.IsMatch(x.Name)))
+                .SelectMany(e => e.Groups.Values.Where(x => x.Success && !HasDigit.IsMatch(x.Name)))
                 .Select(e => new { e.Index, e.Length, Name = e.Name.Replace("Var", ""), e.Value })
                 .ToArray();
 
@@ -248,11 +248,11 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     case fal:
                         output.Add(Expression.Constant(false));
                         break;
-                    case sub or add or mal or divided or colCase:
+                    case sub or add or mal or divided or coalesce:
                         // This is the shunting-yard step. Operators of equal or higher rank leave
                         // first, which makes arithmetic left-associative: "a - b + c" becomes a b
                         // - c +. ContainsKey stops the loop at "(" and at logic names.
-                        while (operations.Count > 0 && myPrecedence.ContainsKey(operations.Peek()) && myPrecedence[operations.Peek()] >= myPrecedence[token.Value])
+                        while (operations.Count > 0 && arithmeticPrecedence.ContainsKey(operations.Peek()) && arithmeticPrecedence[operations.Peek()] >= arithmeticPrecedence[token.Value])
                             output.Add(operations.Pop());
                         operations.Push(token.Value);
                         break;
@@ -263,7 +263,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     case notIn or lte or gte or contains or endsWith or
                          lt or gt or eq or ne or isIn or startsWith or
                          notContains or notEndsWith or notStartsWith:
-                        while (operations.Count > 0 && myPrecedence.ContainsKey(operations.Peek()))
+                        while (operations.Count > 0 && arithmeticPrecedence.ContainsKey(operations.Peek()))
                             output.Add(operations.Pop());
                         stack.Push(token.Name);
                         break;
@@ -283,7 +283,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         operations.Push(token.Name);
                         break;
                     case opening:
-                        while (operations.Count > 0 && myPrecedence.ContainsKey(operations.Peek()))
+                        while (operations.Count > 0 && arithmeticPrecedence.ContainsKey(operations.Peek()))
                             output.Add(operations.Pop());
                         operations.Push("(");
                         break;
@@ -297,8 +297,8 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         operations.Pop();
                         break;
                     case valueField:
-                        var mpropertyFa = token.Value.Replace(letVariables.First().Key + ".", "");
-                        output.Add(FieldExpressionResolver.ResolveForInstance(letVariable.Type, letVariable, mpropertyFa, null));
+                        var fieldName = token.Value.Replace(letVariables.First().Key + ".", "");
+                        output.Add(FieldExpressionResolver.ResolveForInstance(letVariable.Type, letVariable, fieldName, null));
                         break;
                     case field:
                         // This path needs FieldExpressionResolver to be set. The let-variable
@@ -348,7 +348,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
             // The "Var" suffix is stripped so the token name equals the let-variable key, for
             // example "aVar" becomes "a". The default branch below uses that name.
             var tokens = matches.Where(e => e.Success)
-                .SelectMany(e => e.Groups.Values.Where(x => x.Success && !IsDigital.IsMatch(x.Name)))
+                .SelectMany(e => e.Groups.Values.Where(x => x.Success && !HasDigit.IsMatch(x.Name)))
                 .Select(e => new { e.Index, e.Length, Name = e.Name.Replace("Var", ""), e.Value })
                 .ToArray();
 
@@ -378,7 +378,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         case fal:
                             output.Add(Expression.Constant(false));
                             break;
-                        case sub or add or mal or divided or colCase:
+                        case sub or add or mal or divided or coalesce:
                             while (operators.Count > 0 &&
                                    precedence.ContainsKey(operators.Peek()) &&
                                    precedence[operators.Peek()] >= precedence[token.Value])
@@ -519,17 +519,17 @@ namespace BuildingBlocks.CommonLinq.Legacy
         /// <summary>
         /// Evaluates mathematical operations within filter expressions.
         /// </summary>
-        public static Expression EvaluateMathematicalOperationsExpression(Expression left, Expression right, string i)
+        public static Expression EvaluateMathematicalOperationsExpression(Expression left, Expression right, string op)
         {
             // Handle string types
             if (right.Type == typeof(string) || right.Type.Name == "String" ||
                 left.Type == typeof(string) || left.Type.Name == "String")
             {
-                var lt = Expression.Call(right, right.Type.GetMethod("ToString", Type.EmptyTypes)!);
-                var rl = Expression.Call(left, left.Type.GetMethod("ToString", Type.EmptyTypes)!);
+                var rightText = Expression.Call(right, right.Type.GetMethod("ToString", Type.EmptyTypes)!);
+                var leftText = Expression.Call(left, left.Type.GetMethod("ToString", Type.EmptyTypes)!);
 
                 Expression result;
-                switch (i)
+                switch (op)
                 {
                     case "/":
                         result = Expression.Condition(
@@ -545,9 +545,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                         result = Expression.Subtract(left, right);
                         break;
                     case "+":
-                        // Despite their names, rl holds left.ToString() and lt holds
-                        // right.ToString(), so Concat receives left first and right second.
-                        result = Expression.Call(typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) })!, rl, lt);
+                        result = Expression.Call(typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) })!, leftText, rightText);
                         break;
                     case "??":
                         result = Expression.Coalesce(left, right);
@@ -571,7 +569,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
 
                 var zeroDec = Expression.Constant(0.0m, typeof(decimal));
                 Expression result;
-                switch (i)
+                switch (op)
                 {
                     // Dividing by zero yields 0 instead of throwing DivideByZeroException, so 10m
                     // / 0m gives 0m.
@@ -608,7 +606,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     right = Expression.Convert(right, left.Type);
                 var zero = Expression.Default(right.Type);
                 Expression result;
-                switch (i)
+                switch (op)
                 {
                     case "/":
                         // Left is converted to right's type. A zero divisor yields 0, so 7.0 / 0.0
@@ -659,15 +657,15 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 if (right.Type == typeof(string) || right.Type.Name == "String" ||
                     left.Type == typeof(string) || left.Type.Name == "String")
                 {
-                    var lt = Expression.Call(right, right.Type.GetMethod("ToString", Type.EmptyTypes)!);
-                    var rl = Expression.Call(left, left.Type.GetMethod("ToString", Type.EmptyTypes)!);
+                    var rightText = Expression.Call(right, right.Type.GetMethod("ToString", Type.EmptyTypes)!);
+                    var leftText = Expression.Call(left, left.Type.GetMethod("ToString", Type.EmptyTypes)!);
 
                     resultExpr = (item as string) switch
                     {
                         "/" => Expression.Condition(Expression.Equal(right, Expression.Constant(0)), Expression.Constant(0), Expression.Divide(Expression.Convert(left, right.Type), right)),
                         "*" => Expression.Multiply(left, right),
                         "-" => Expression.Subtract(left, right),
-                        "+" => Expression.Call(typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) })!, rl, lt),
+                        "+" => Expression.Call(typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) })!, leftText, rightText),
                         "??" => Expression.Coalesce(left, right),
                         _ => Expression.Add(left, right)
                     };
@@ -1179,13 +1177,13 @@ namespace BuildingBlocks.CommonLinq.Legacy
         {
             if (right != null)
             {
-                var _valueType = Nullable.GetUnderlyingType(right.Type) ?? right.Type;
+                var rightType = Nullable.GetUnderlyingType(right.Type) ?? right.Type;
                 // A collection-typed right with a public Contains method is used directly, and
                 // codes are then ignored.
-                if (_valueType.IsAssignableTo(typeof(IEnumerable)))
+                if (rightType.IsAssignableTo(typeof(IEnumerable)))
                 {
-                    var _containsMethod = _valueType.GetMethod("Contains");
-                    if (_containsMethod != null) return Expression.Call(right, _containsMethod, left);
+                    var rightContainsMethod = rightType.GetMethod("Contains");
+                    if (rightContainsMethod != null) return Expression.Call(right, rightContainsMethod, left);
                 }
             }
 
@@ -1195,19 +1193,19 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 {
                     if (left.Type == typeof(Guid))
                     {
-                        List<Guid> GuidValues = [];
+                        List<Guid> guidValues = [];
                         var type = typeof(List<Guid>);
                         // Codes that are not valid Guids are skipped.
-                        foreach (var c in codes) if (Guid.TryParse(c, out var x)) GuidValues.Add(x);
-                        return Expression.Call(Expression.Constant(GuidValues), type.GetMethod("Contains", [typeof(Guid)])!, left);
+                        foreach (var c in codes) if (Guid.TryParse(c, out var x)) guidValues.Add(x);
+                        return Expression.Call(Expression.Constant(guidValues), type.GetMethod("Contains", [typeof(Guid)])!, left);
                     }
                     // Expression.Call accepts left only when its type is reference-assignable to
                     // object. For value types it throws, and the empty catch moves on to the typed
                     // attempts below.
-                    var codesn = codes.Cast<object>().ToList();
+                    var codeObjects = codes.Cast<object>().ToList();
                     var containsMethod = typeof(List<object>)
                         .GetMethod("Contains", new Type[] { typeof(object) }) ?? throw ErrorFactory("Not Implemented Contains", 501, null);
-                    return Expression.Call(Expression.Constant(codesn), containsMethod, left);
+                    return Expression.Call(Expression.Constant(codeObjects), containsMethod, left);
                 }
                 catch { }
             }
@@ -1229,8 +1227,8 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     var containsMethod = listType.GetMethod("Contains", new Type[] { left.Type })
                         ?? throw ErrorFactory("Not Implemented Contains", 501, null);
                     var targetListInstance = Activator.CreateInstance(listType);
-                    var parseMethod = listType.GetMethod("Add");
-                    foreach (var converted in convertedValues) parseMethod?.Invoke(targetListInstance, [converted]);
+                    var addMethod = listType.GetMethod("Add");
+                    foreach (var converted in convertedValues) addMethod?.Invoke(targetListInstance, [converted]);
                     return Expression.Call(Expression.Constant(targetListInstance), containsMethod, left);
                 }
                 catch { }
@@ -1251,8 +1249,8 @@ namespace BuildingBlocks.CommonLinq.Legacy
                     var containsMethod = listType.GetMethod("Contains", new Type[] { left.Type })
                         ?? throw ErrorFactory("Not Implemented Contains", 501, null);
                     var targetListInstance = Activator.CreateInstance(listType);
-                    var parseMethod = listType.GetMethod("Add");
-                    foreach (var converted in convertedValues) parseMethod?.Invoke(targetListInstance, [converted]);
+                    var addMethod = listType.GetMethod("Add");
+                    foreach (var converted in convertedValues) addMethod?.Invoke(targetListInstance, [converted]);
                     return Expression.Call(Expression.Constant(targetListInstance), containsMethod, left);
                 }
                 catch (Exception e) { Console.WriteLine(e.Message + e.StackTrace); throw; }
