@@ -31,9 +31,7 @@ public class CommonLinqFiltersV3ExpressionBuilderService : AbstractCommonLinqExp
         if (context.TryGetSource(string.Empty, out var currentExpression))
         {
             var subExpression = await context.RuleBuilder.BuildExprParamAsync(value, context, cancellationToken);
-            var expression = CreateApplyGroupFilterCall(currentExpression, subExpression);
-
-            return expression;
+            return CreateApplyGroupFilterCall(currentExpression, subExpression);
         }
 
         return null;

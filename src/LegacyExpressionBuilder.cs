@@ -338,10 +338,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
             // let-variable names. A custom reqExp must use the same group names.
             reqExp ??= AnyAggregate([.. letVariables.Keys]);
 
-            var text = new { Value = ExpressionString };
-            reqExp.Split(text.Value);
-            reqExp.IsMatch(text.Value);
-            var matches = reqExp.Matches(text.Value);
+            var matches = reqExp.Matches(ExpressionString);
             // A formula with no recognised tokens returns null, so callers must handle null.
             if (matches.Count == 0) return null;
 
@@ -1042,8 +1039,7 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 {
                     ArgumentNullException.ThrowIfNull(compareToMethod, "CompareTo");
                     var compareExpression = Expression.Call(left, compareToMethod, value);
-                    convertedValue = 0;
-                    return Expression.MakeBinary(type, compareExpression, Expression.Constant(convertedValue, compareExpression.Type));
+                    return Expression.MakeBinary(type, compareExpression, Expression.Constant(0, compareExpression.Type));
                 }
             }
 
@@ -1120,12 +1116,11 @@ namespace BuildingBlocks.CommonLinq.Legacy
                 {
                     // With no items, the check becomes left == null, after lifting left to
                     // Nullable.
-                    string? val = null;
                     if (Nullable.GetUnderlyingType(left.Type) == null)
                     {
                         left = Expression.Convert(left, typeof(Nullable<>).MakeGenericType(left.Type));
                     }
-                    return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(val, left.Type), left.Type));
+                    return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Constant(null, left.Type));
                 }
             }
 
